@@ -1,0 +1,6 @@
+namespace BrareNor.Agent.Service.Update;
+
+public interface IUpdateChecker
+{
+    Task<UpdateSnapshot> CheckNowAsync(CancellationToken ct = default);
+}
