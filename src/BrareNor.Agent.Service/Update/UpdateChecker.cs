@@ -43,7 +43,7 @@ public class UpdateChecker : IUpdateChecker
 
         // Nao compete com um download ja em andamento
         var current = _state.Snapshot();
-        if (current.State is UpdateState.Downloading or UpdateState.ReadyToInstall)
+        if (current.State is UpdateState.Downloading or UpdateState.InstallerLaunching)
         {
             return current;
         }

@@ -16,10 +16,3 @@ public class PendingUpload
     public string? LastError { get; set; }
     public string? RemoteFileImportId { get; set; }
 }
-
-public enum PendingUploadStatus
-{
-    Pending,
-    Uploaded,
-    Error,
-}
