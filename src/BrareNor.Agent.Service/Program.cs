@@ -28,6 +28,9 @@ builder.Services.AddHttpClient<IUpdateInstaller, UpdateInstaller>();
 
 builder.Services.AddSingleton<IUploadQueue, UploadQueue>();
 builder.Services.AddHostedService<LocalHttpHostService>();
+builder.Services.AddHostedService<FolderScanWorker>();
+builder.Services.AddHostedService<UploadWorker>();
+builder.Services.AddHostedService<HeartbeatWorker>();
 
 var host = builder.Build();
 
