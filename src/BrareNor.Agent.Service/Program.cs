@@ -31,6 +31,7 @@ builder.Services.AddHostedService<LocalHttpHostService>();
 builder.Services.AddHostedService<FolderScanWorker>();
 builder.Services.AddHostedService<UploadWorker>();
 builder.Services.AddHostedService<HeartbeatWorker>();
+builder.Services.AddHostedService<UpdateCheckWorker>();
 
 var host = builder.Build();
 

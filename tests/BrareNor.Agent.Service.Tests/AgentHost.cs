@@ -65,6 +65,8 @@ public sealed class AgentHost : IDisposable
         {
             ["BrareNorApi__BaseUrl"] = StubUrl,
             ["UpdateChannel__ManifestUrl"] = manifestUrl,
+            // stubs/ no PATH: o xdg-open stand-in recebe o installer baixado
+            ["PATH"] = Path.Combine(Root, "stubs") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"),
         });
         WaitUntil(() => Get(Http.BaseAddress + "health"));
     }
@@ -76,10 +78,14 @@ public sealed class AgentHost : IDisposable
         Agent = null;
     }
 
-    public string Log(StringBuilder log)
+    public static string Log(StringBuilder log)
     {
         lock (log) return log.ToString();
     }
+
+    /// <summary>Espera o texto aparecer no log depois da posicao dada.</summary>
+    public static async Task<bool> LogShows(StringBuilder log, int from, string text) =>
+        (await Eventually(() => Task.FromResult(Log(log)[from..]), l => l.Contains(text), 15)).Contains(text);
 
     /// <summary>Remove as empresas que outro teste deixou e configura as dadas (token, pastas).</summary>
     public async Task<Guid[]> ConfigureAsync(params (string Token, string[] Folders)[] companies)

@@ -114,11 +114,11 @@ public class BackgroundWorkTests(AgentHost host)
     public async Task Heartbeat_is_sent_at_start_for_each_company()
     {
         await host.ConfigureAsync((BetaToken, []));
-        var seen = host.Log(host.StubLog).Length;
+        var seen = Log(host.StubLog).Length;
         host.StartAgent();
 
         var expected = $"Heartbeat de PC Escritorio Filial (Beta Distribuidora S.A.): machineHostname={Environment.MachineName} agentVersion=1.0.0";
-        Assert.Contains(expected, await Eventually(() => Task.FromResult(host.Log(host.StubLog)[seen..]), log => log.Contains(expected), 15));
+        Assert.True(await LogShows(host.StubLog, seen, expected));
     }
 
     private static string NewFolder() => Directory.CreateTempSubdirectory("brarenor-watch").FullName;

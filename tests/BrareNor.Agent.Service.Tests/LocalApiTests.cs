@@ -149,8 +149,10 @@ public class LocalApiTests(AgentHost host)
     [Fact]
     public async Task Update_status_is_disabled_without_a_manifest()
     {
+        host.StartAgent(manifestUrl: "");
         var status = await _http.GetFromJsonAsync<JsonElement>("/update-status");
         Assert.Equal("Disabled", status.GetProperty("state").GetString());
+        Assert.Equal("ManifestUrl nao configurado", status.GetProperty("message").GetString());
         Assert.Equal("1.0.0", status.GetProperty("installedVersion").GetString());
     }
 
