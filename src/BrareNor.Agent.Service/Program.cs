@@ -11,7 +11,7 @@ var builder = Host.CreateApplicationBuilder(new HostApplicationBuilderSettings
     Args = args,
     ContentRootPath = AppContext.BaseDirectory, // appsettings.json fica ao lado do executavel
 });
-builder.Services.AddWindowsService(o => o.ServiceName = "BrareNor Agent");
+builder.Services.AddWindowsService();
 
 builder.Services.AddSingleton<IConfigStore, ConfigStore>();
 builder.Services.AddDbContext<AgentDbContext>((sp, o) => o.UseSqlite(
