@@ -29,7 +29,8 @@ public sealed class AgentHost : IDisposable
     public readonly string WebRoot = Directory.CreateTempSubdirectory("brarenor-webroot").FullName;
     public readonly StringBuilder StubLog = new();
     public readonly StringBuilder AgentLog = new();
-    public Process? Agent { get; private set; }
+    public Process? Agent => _agent;
+    private Process? _agent;
     private Process? _stub;
     private readonly string _binDir; // bin/<Configuration>/net10.0 dos testes, o mesmo do agent e do stand-in
 
@@ -61,7 +62,7 @@ public sealed class AgentHost : IDisposable
     {
         StopAgent();
         var dir = Path.Combine(Root, "src", "BrareNor.Agent.Service", _binDir);
-        Agent = Start(Path.Combine(dir, "BrareNor.Agent.Service.dll"), dir, AgentLog, "", new()
+        _agent = Start(Path.Combine(dir, "BrareNor.Agent.Service.dll"), dir, AgentLog, "", new()
         {
             ["BrareNorApi__BaseUrl"] = StubUrl,
             ["UpdateChannel__ManifestUrl"] = manifestUrl,
@@ -71,12 +72,7 @@ public sealed class AgentHost : IDisposable
         WaitUntil(() => Get(Http.BaseAddress + "health"));
     }
 
-    public void StopAgent()
-    {
-        var agent = Agent;
-        Stop(ref agent);
-        Agent = null;
-    }
+    public void StopAgent() => Stop(ref _agent);
 
     public static string Log(StringBuilder log)
     {
@@ -98,7 +94,7 @@ public sealed class AgentHost : IDisposable
         {
             var res = await Http.PostAsJsonAsync("/companies", new { token, watchedFolders = folders });
             res.EnsureSuccessStatusCode();
-            ids.Add((await res.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("id").GetGuid());
+            ids.Add((await Json(res)).GetProperty("id").GetGuid());
         }
         return ids.ToArray();
     }
@@ -168,11 +164,7 @@ public sealed class AgentHost : IDisposable
 
     private static void WaitUntil(Func<bool> ready)
     {
-        var deadline = DateTime.UtcNow.AddSeconds(30);
-        while (!ready())
-        {
-            if (DateTime.UtcNow > deadline) throw new TimeoutException("processo nao respondeu em 30s");
-            Thread.Sleep(200);
-        }
+        if (!Eventually(() => Task.FromResult(ready()), r => r, 30).GetAwaiter().GetResult())
+            throw new TimeoutException("processo nao respondeu em 30s");
     }
 }
