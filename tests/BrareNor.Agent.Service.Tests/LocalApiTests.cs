@@ -128,12 +128,21 @@ public class LocalApiTests(AgentHost host)
     {
         await host.ConfigureAsync((AlfaToken, []), (BetaToken, []));
 
-        Assert.Equal(2, (await Json(await _http.PostAsync("/pause-all", null))).GetProperty("paused").GetInt32());
+        // Uma pagina de outro site nao chama a API local; a UI (http://localhost:45821) chama.
+        Assert.Equal(HttpStatusCode.Forbidden, (await _http.SendAsync(FromOrigin("http://outro-site.example", "/pause-all"))).StatusCode);
+        Assert.All((await _http.GetFromJsonAsync<JsonElement[]>("/companies"))!, c => Assert.False(c.GetProperty("paused").GetBoolean()));
+
+        var paused = await _http.SendAsync(FromOrigin("http://localhost:45821", "/pause-all"));
+        Assert.Equal("http://localhost:45821", paused.Headers.GetValues("Access-Control-Allow-Origin").Single());
+        Assert.Equal(2, (await Json(paused)).GetProperty("paused").GetInt32());
         Assert.All((await _http.GetFromJsonAsync<JsonElement[]>("/companies"))!, c => Assert.True(c.GetProperty("paused").GetBoolean()));
 
         Assert.Equal(2, (await Json(await _http.PostAsync("/resume-all", null))).GetProperty("resumed").GetInt32());
         Assert.All((await _http.GetFromJsonAsync<JsonElement[]>("/companies"))!, c => Assert.False(c.GetProperty("paused").GetBoolean()));
     }
+
+    private static HttpRequestMessage FromOrigin(string origin, string path) =>
+        new(HttpMethod.Post, path) { Headers = { { "Origin", origin } } };
 
     [Fact]
     public async Task Delete_removes_the_company()

@@ -67,7 +67,7 @@ public class UpdateTests(AgentHost host)
     }
 
     [Fact]
-    public async Task A_wrong_sha256_fails_and_leaves_no_download()
+    public async Task A_wrong_or_missing_sha256_fails_and_launches_nothing()
     {
         host.StartAgent(ManifestUrl);
         Publish("9.9.8", sha256: new string('0', 64));
@@ -76,6 +76,11 @@ public class UpdateTests(AgentHost host)
 
         Assert.Equal("Failed", await FinalState());
         Assert.False(File.Exists(Path.Combine(Path.GetTempPath(), "BrareNorAgent-update", "BrareNorAgentSetup-9.9.8.exe")));
+
+        Publish("9.9.7", sha256: "");
+        await Check();
+        (await _http.PostAsync("/update-now", null)).EnsureSuccessStatusCode();
+        Assert.Equal("Failed", await FinalState());
     }
 
     /// <summary>Publica no stand-in um installer e o manifest que aponta pra ele.</summary>

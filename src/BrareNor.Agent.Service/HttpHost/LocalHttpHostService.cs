@@ -25,6 +25,9 @@ public class LocalHttpHostService(IServiceProvider services, ILogger<LocalHttpHo
     private readonly ILogger<LocalHttpHostService> _logger = logger;
     private WebApplication? _app;
 
+    // Unica origem de browser aceita: a da UI (http://localhost:45821).
+    private static readonly string UiOrigin = $"http://localhost:{Port}";
+
     // Versao instalada (Major.Minor.Build do assembly). Fallback "0.0.0".
     private static readonly string InstalledVersion =
         typeof(LocalHttpHostService).Assembly.GetName().Version?.ToString(3) ?? "0.0.0";
@@ -47,7 +50,7 @@ public class LocalHttpHostService(IServiceProvider services, ILogger<LocalHttpHo
 
         _app = builder.Build();
 
-        // CORS pra UI (consumindo de http://localhost:45821).
+        // CORS pra UI (consumindo de http://localhost:45821). Request com Origin de outro site volta 403.
         // Headers registrados via OnStarting pra entrarem mesmo em 404/500.
         // Exception nao tratada vai pro log e volta como JSON 500.
         _app.Use(async (context, next) =>
@@ -55,11 +58,18 @@ public class LocalHttpHostService(IServiceProvider services, ILogger<LocalHttpHo
             _logger.LogInformation("[CORS-MW] req {Method} {Path}",
                 context.Request.Method, context.Request.Path);
 
+            var origin = context.Request.Headers.Origin.ToString();
+            if (origin.Length > 0 && origin != UiOrigin)
+            {
+                context.Response.StatusCode = 403;
+                return;
+            }
+
             context.Response.OnStarting(() =>
             {
                 _logger.LogInformation("[CORS-MW] OnStarting fired for {Path} status={Status}",
                     context.Request.Path, context.Response.StatusCode);
-                context.Response.Headers["Access-Control-Allow-Origin"] = "*";
+                context.Response.Headers["Access-Control-Allow-Origin"] = UiOrigin;
                 context.Response.Headers["Access-Control-Allow-Methods"] = "GET, POST, PUT, DELETE, OPTIONS";
                 context.Response.Headers["Access-Control-Allow-Headers"] = "*";
                 context.Response.Headers["Access-Control-Max-Age"] = "3600";

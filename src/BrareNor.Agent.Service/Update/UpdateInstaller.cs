@@ -16,9 +16,9 @@ public class UpdateInstaller : IUpdateInstaller
     public async Task<bool> DownloadAndRunAsync(
         UpdateManifest manifest, IProgress<double>? progress = null, CancellationToken ct = default)
     {
-        if (string.IsNullOrWhiteSpace(manifest.DownloadUrl))
+        if (string.IsNullOrWhiteSpace(manifest.DownloadUrl) || string.IsNullOrWhiteSpace(manifest.Sha256))
         {
-            _logger.LogWarning("Manifest sem downloadUrl — abortando");
+            _logger.LogWarning("Manifest sem downloadUrl ou sha256 — abortando");
             return false;
         }
 
@@ -55,7 +55,7 @@ public class UpdateInstaller : IUpdateInstaller
             }
         }
 
-        // SHA256 verification (quando manifest fornece)
+        // SHA256 verification (manifest sem sha256 ja foi recusado acima)
         if (!string.IsNullOrWhiteSpace(manifest.Sha256))
         {
             var actual = await ComputeSha256Async(path, ct);
