@@ -16,9 +16,9 @@ public class UpdateInstaller : IUpdateInstaller
     public async Task<bool> DownloadAndRunAsync(
         UpdateManifest manifest, IProgress<double>? progress = null, CancellationToken ct = default)
     {
-        if (string.IsNullOrWhiteSpace(manifest.DownloadUrl) || string.IsNullOrWhiteSpace(manifest.Sha256))
+        if (string.IsNullOrWhiteSpace(manifest.DownloadUrl))
         {
-            _logger.LogWarning("Manifest sem downloadUrl ou sha256 — abortando");
+            _logger.LogWarning("Manifest sem downloadUrl — abortando");
             return false;
         }
 
@@ -55,19 +55,16 @@ public class UpdateInstaller : IUpdateInstaller
             }
         }
 
-        // SHA256 verification (manifest sem sha256 ja foi recusado acima)
-        if (!string.IsNullOrWhiteSpace(manifest.Sha256))
+        // SHA256 verification (obrigatoria: manifest sem sha256 nao bate e o installer nao roda)
+        var actual = await ComputeSha256Async(path, ct);
+        if (!string.Equals(actual, manifest.Sha256, StringComparison.OrdinalIgnoreCase))
         {
-            var actual = await ComputeSha256Async(path, ct);
-            if (!string.Equals(actual, manifest.Sha256, StringComparison.OrdinalIgnoreCase))
-            {
-                _logger.LogError("SHA256 do download nao bate. Esperado={Expected} Atual={Actual}",
-                    manifest.Sha256, actual);
-                try { File.Delete(path); } catch { }
-                return false;
-            }
-            _logger.LogInformation("SHA256 verificado OK");
+            _logger.LogError("SHA256 do download nao bate. Esperado={Expected} Atual={Actual}",
+                manifest.Sha256, actual);
+            try { File.Delete(path); } catch { }
+            return false;
         }
+        _logger.LogInformation("SHA256 verificado OK");
 
         // Roda silent mode — /SILENT mostra progress UI, /VERYSILENT fica invisivel total
         var psi = new System.Diagnostics.ProcessStartInfo
