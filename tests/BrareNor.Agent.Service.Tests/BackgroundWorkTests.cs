@@ -4,7 +4,7 @@ using static BrareNor.Agent.Service.Tests.AgentHost;
 
 namespace BrareNor.Agent.Service.Tests;
 
-/// <summary>Jobs 11, 15, 16 e 17: pastas observadas, fila de uploads, envio, retry e heartbeat.</summary>
+/// <summary>Pastas observadas, fila de uploads, envio, retry e heartbeat.</summary>
 [Collection("agent")]
 public class BackgroundWorkTests(AgentHost host)
 {

@@ -5,7 +5,7 @@ using static BrareNor.Agent.Service.Tests.AgentHost;
 
 namespace BrareNor.Agent.Service.Tests;
 
-/// <summary>Jobs 0 a 10 e 12: a API local que a UI chama.</summary>
+/// <summary>A API local que a UI chama.</summary>
 [Collection("agent")]
 public class LocalApiTests(AgentHost host)
 {

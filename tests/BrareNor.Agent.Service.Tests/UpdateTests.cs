@@ -6,7 +6,7 @@ using static BrareNor.Agent.Service.Tests.AgentHost;
 
 namespace BrareNor.Agent.Service.Tests;
 
-/// <summary>Jobs 13, 14 e 18: o manifest e o installer publicados no web root do stand-in.</summary>
+/// <summary>O manifest e o installer publicados no web root do stand-in.</summary>
 [Collection("agent")]
 public class UpdateTests(AgentHost host)
 {
