@@ -13,8 +13,7 @@ public class UpdateStateService : IUpdateStateService
 
     public UpdateStateService()
     {
-        var asm = typeof(UpdateStateService).Assembly.GetName().Version;
-        InstalledVersion = asm?.ToString(3) ?? "0.0.0";
+        InstalledVersion = typeof(UpdateStateService).Assembly.GetName().Version?.ToString(3) ?? "0.0.0";
     }
 
     public UpdateSnapshot Snapshot()
