@@ -18,7 +18,7 @@ namespace BrareNor.Agent.Service.HttpHost;
 /// Endpoints consumidos pela UI e por ferramentas locais.
 /// </summary>
 public class LocalHttpHostService(IServiceProvider services, ILogger<LocalHttpHostService> logger)
-    : Microsoft.Extensions.Hosting.IHostedService
+    : IHostedService
 {
     public const int Port = 45821;
     private readonly IServiceProvider _services = services;
@@ -448,16 +448,16 @@ public class LocalHttpHostService(IServiceProvider services, ILogger<LocalHttpHo
         message = snapshot.Message
     };
 
-    private async Task<Microsoft.AspNetCore.Http.IResult> TogglePausedAsync(Guid id, bool paused)
+    private async Task<IResult> TogglePausedAsync(Guid id, bool paused)
     {
         var configStore = _services.GetRequiredService<IConfigStore>();
         var config = await configStore.LoadAsync();
         var entry = config.ConfiguredCompanies.FirstOrDefault(c => c.Id == id);
-        if (entry is null) return Microsoft.AspNetCore.Http.Results.NotFound();
+        if (entry is null) return Results.NotFound();
         entry.Paused = paused;
         await configStore.SaveAsync(config);
         _logger.LogInformation("Empresa {Company} {Action}", entry.CompanyName, paused ? "PAUSADA" : "RETOMADA");
-        return Microsoft.AspNetCore.Http.Results.Ok(SanitizeForUi(entry));
+        return Results.Ok(SanitizeForUi(entry));
     }
 
     private static object SanitizeForUi(ConfiguredCompany c)
