@@ -154,14 +154,14 @@ public class BrareNorApiClient : IBrareNorApiClient
                 return UploadResult.Permanent(message, statusCode);
             }
 
-            var env2 = !string.IsNullOrEmpty(rawJson)
+            var envelope = !string.IsNullOrEmpty(rawJson)
                 ? System.Text.Json.JsonSerializer.Deserialize<ResultEnvelope<UploadResponseDto>>(rawJson, JsonOptions)
                 : null;
 
-            if (env2?.Succeeded != true || env2.Data is null)
-                return UploadResult.Permanent(env2?.Messages?.FirstOrDefault() ?? "resposta invalida", statusCode);
+            if (envelope?.Succeeded != true || envelope.Data is null)
+                return UploadResult.Permanent(envelope?.Messages?.FirstOrDefault() ?? "resposta invalida", statusCode);
 
-            return UploadResult.Ok(env2.Data.FileImportId?.ToString(), env2.Data.S3Path);
+            return UploadResult.Ok(envelope.Data.FileImportId?.ToString(), envelope.Data.S3Path);
         }
         catch (HttpRequestException ex)
         {
